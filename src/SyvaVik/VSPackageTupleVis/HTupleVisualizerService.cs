@@ -40,7 +40,7 @@ namespace SyvaVik.VSPackageTupleVis
             // Get the property info for the property that we're visualizing.
               DEBUG_PROPERTY_INFO[] pi = new DEBUG_PROPERTY_INFO[1];
             hr = debugProperty.GetPropertyInfo(
-              enum_DEBUGPROP_INFO_FLAGS.DBGPROP_INFO_ALL,
+              enum_DEBUGPROP_INFO_FLAGS.DEBUGPROP_INFO_ALL,
               10, // decimal radix
               1000, // timeout = 1 s
               new IDebugReference2[0], 0, pi);

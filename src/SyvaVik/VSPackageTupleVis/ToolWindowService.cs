@@ -59,7 +59,7 @@ namespace SyvaVik.VSPackageTupleVis
             this.BitmapResourceID = 302;
             this.BitmapIndex = 0;
             this.ToolBar = new CommandID(GuidList.guidVSPackageTupleVisCmdSet,
-                                              (int)PkgCmdIDList.idToolbar);
+                                              (int)PkgCmdIDList.ToolbarID);
             this.ToolBarLocation = (int)VSTWT_LOCATION.VSTWT_TOP;
 
             // Hook up the toolbar commands.
@@ -68,42 +68,42 @@ namespace SyvaVik.VSPackageTupleVis
             {
                 CommandID menuCommandIDreset =
                       new CommandID(GuidList.guidVSPackageTupleVisCmdSet,
-                      (int)PkgCmdIDList.idReset);
+                      (int)PkgCmdIDList.cmdidClearWindow);
                 MenuCommand menuItemreset = new MenuCommand(
                     new EventHandler(this.ButtonReset), menuCommandIDreset);
                 mcs.AddCommand(menuItemreset);
 
                 CommandID menuCommandIDZoomIn =
                     new CommandID(GuidList.guidVSPackageTupleVisCmdSet,
-                    (int)PkgCmdIDList.idZoomIn);
+                    (int)PkgCmdIDList.cmdidZoomIn);
                 MenuCommand menuItemZoomIn = new MenuCommand(
                     new EventHandler(this.ButtonZoomIn), menuCommandIDZoomIn);
                 mcs.AddCommand(menuItemZoomIn);
 
                 CommandID menuCommandIDZoomOut =
                     new CommandID(GuidList.guidVSPackageTupleVisCmdSet,
-                    (int)PkgCmdIDList.idZoomOut);
+                    (int)PkgCmdIDList.cmdidZoomOut);
                 MenuCommand menuItemZoomOut = new MenuCommand(
                     new EventHandler(this.ButtonZoomOut), menuCommandIDZoomOut);
                 mcs.AddCommand(menuItemZoomOut);
 
                 CommandID menuCommandIDGetTupleValues =
                     new CommandID(GuidList.guidVSPackageTupleVisCmdSet,
-                    (int)PkgCmdIDList.idHandler);
+                    (int)PkgCmdIDList.cmdidHand);
                 MenuCommand menuItemGetTupleValues = new MenuCommand(
                     new EventHandler(this.ButtonHandler), menuCommandIDGetTupleValues);
                 mcs.AddCommand(menuItemGetTupleValues);
 
                 CommandID menuCommandIDZoomFit =
                     new CommandID(GuidList.guidVSPackageTupleVisCmdSet,
-                    (int)PkgCmdIDList.idZoomFit);
+                    (int)PkgCmdIDList.cmdidFit);
                 MenuCommand menuItemZoomFit = new MenuCommand(
                     new EventHandler(this.ButtonFit), menuCommandIDZoomFit);
                 mcs.AddCommand(menuItemZoomFit);
                     
                 CommandID menuCommandIDStackframeUpdate =
                     new CommandID(GuidList.guidVSPackageTupleVisCmdSet,
-                    (int)PkgCmdIDList.idUpdateFrame);
+                    (int)PkgCmdIDList.cmdidStackframe);
                 MenuCommand menuItemStackframeUpdate = new MenuCommand(
                     new EventHandler(this.ButtonStackframe), menuCommandIDStackframeUpdate);
                 mcs.AddCommand(menuItemStackframeUpdate);
@@ -178,19 +178,19 @@ namespace SyvaVik.VSPackageTupleVis
                 this.twContent.lbVariables.Items.Clear();
                 // The drawing is cleared only when no variable is currently being viewed, so that
                 // a shown variable survives a missing locals list.
-                if (curState == enVariableState.NONE)
+                if (curState == enVariableState.eVSUnknown)
                     this.twContent.ClearWindow();
                 return;
             }
 
-            if (pkg.GetLastViewedVariableState() == enVariableState.NONE)
+            if (pkg.GetLastViewedVariableState() == enVariableState.eVSUnknown)
                 this.twContent.ClearWindow();
 
             string lastVar;
 
             // The current selection is remembered only in the NONE state, so that it can be
             // reselected after the list is rebuilt.
-            if (curState == enVariableState.NONE && this.twContent.lbVariables.HasItems && this.twContent.lbVariables.SelectedItem != null)
+            if (curState == enVariableState.eVSUnknown && this.twContent.lbVariables.HasItems && this.twContent.lbVariables.SelectedItem != null)
                 lastVar = this.twContent.lbVariables.SelectedItem.ToString();
             else
                 lastVar = "";
@@ -211,7 +211,7 @@ namespace SyvaVik.VSPackageTupleVis
                 {
                     int itemAdd = this.twContent.lbVariables.Items.Add(curLoc.Name);
 
-                    if (curState == enVariableState.NONE)
+                    if (curState == enVariableState.eVSUnknown)
                     {
                         if (lastVar != "")
                         {

@@ -71,6 +71,28 @@ namespace SyvaVik.VSPackageTupleVis
     }
 
     /// <summary>
+    /// Element type codes of a tuple; 8 marks a mixed tuple whose elements carry their own code
+    /// </summary>
+    public enum HTupleType
+    {
+        INTEGER = 1 ,
+        DOUBLE = 2 ,
+        STRING = 4
+    }
+
+    /// <summary>
+    /// Result codes of the inspect methods; E_FAIL has the value of VSConstants.E_FAIL
+    /// </summary>
+    static class tools
+    {
+        public enum Hresult
+        {
+            S_OK = 0 ,
+            E_FAIL = unchecked((int)0x80004005)
+        }
+    }
+
+    /// <summary>
     ///  Ausprichtung der Inspect-Variablenfelder im Viewerfenster
     /// </summary>
     public enum enLayoutDirection
