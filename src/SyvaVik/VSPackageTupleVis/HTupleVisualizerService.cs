@@ -6,7 +6,9 @@ namespace SyvaVik.VSPackageTupleVis
 
     using EnvDTE80;
 
+    using Microsoft.VisualStudio;
     using Microsoft.VisualStudio.Debugger.Interop;
+    using Microsoft.VisualStudio.Shell.Interop;
 
     /// <summary>
     /// A basic tuple visualizer for debugging purposes.
@@ -57,13 +59,15 @@ namespace SyvaVik.VSPackageTupleVis
             string value2 = info2.bstrValue;
             ulong keymDataPtr = ulong.Parse(value2.Substring(2), NumberStyles.AllowHexSpecifier, CultureInfo.InvariantCulture);
             // The tuple is read only when a current stack frame exists, since expressions can only
-            // be evaluated in a frame; the result is not returned, and hr reports only the
-            // GetPropertyInfo outcome.
+            // be evaluated in a frame; hr reports only the GetPropertyInfo outcome.
             IDebugStackFrame2 iframe = this.package.GetCurrentStackFrame();
             if (iframe != null) {
                 ulong keyHctuple = this.HTuplePtrs2HctuplePtr(keymData, keymDataPtr);
                 string type = "";
                 string[] sa = this.HcTupleExpr2StringArray(keyHctuple, pi[0].bstrName, out type);
+                ToolWindowService toolWindow = (ToolWindowService)this.package.FindToolWindow(typeof(ToolWindowService), 0, true);
+                toolWindow.ShowHTuple(sa, pi[0].bstrName, sa == null ? 0 : sa.Length, type);
+                ErrorHandler.ThrowOnFailure(((IVsWindowFrame)toolWindow.Frame).Show());
             }
             return hr;
         }

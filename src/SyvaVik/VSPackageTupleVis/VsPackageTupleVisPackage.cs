@@ -461,8 +461,7 @@ namespace SyvaVik.VSPackageTupleVis
 
                   string type;
                   string[] sa = myHTupleVis.HTupleVariable2String(expr, out type);
-                  // Unlike the local path, sa is used without a null check here.
-                  if (sa[0].Contains("failed"))
+                  if (sa != null && sa[0].Contains("failed"))
                   {
                     hret = (int)tools.Hresult.E_FAIL;
                     output_message = "Variable  \"" + expr + "\"  expression could not be evaluated";
@@ -470,7 +469,7 @@ namespace SyvaVik.VSPackageTupleVis
                   else
                   {
                     SetLastViewedVariable(expr, enVariableState.eVSGlobal);
-                    myToolWindow.ShowHTuple(sa, expr, sa.Length, type);
+                    myToolWindow.ShowHTuple(sa, expr, sa == null ? 0 : sa.Length, type);
                   }
                 }
               }
