@@ -188,7 +188,7 @@ namespace SyvaVik.VSPackageTupleVis
 
             string lastVar;
 
-            // The current selection is remembered only in the NONE state, so that it can be
+            // The current selection is remembered only in the eVSUnknown state, so that it can be
             // reselected after the list is rebuilt.
             if (curState == enVariableState.eVSUnknown && this.twContent.lbVariables.HasItems && this.twContent.lbVariables.SelectedItem != null)
                 lastVar = this.twContent.lbVariables.SelectedItem.ToString();
