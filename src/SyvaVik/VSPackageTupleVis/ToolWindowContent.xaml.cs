@@ -268,9 +268,9 @@ namespace SyvaVik.VSPackageTupleVis {
             // visualized grey value of image at position
             Point position = e.GetPosition(twGridOutputWindow);
             // Grid coordinates equal image pixels, since the grid is laid out at the image size;
-            // rounding picks the nearest pixel.
-            int row = (int)Math.Round(position.Y);
-            int col = (int)Math.Round(position.X);
+            // pixel r covers the coordinates from r to r + 1, so the coordinate is rounded down.
+            int row = (int)Math.Floor(position.Y);
+            int col = (int)Math.Floor(position.X);
 
             string valStr_V = "";
 

@@ -745,6 +745,7 @@ namespace SyvaVik.VSPackageTupleVis
                     imgwidth = pkg.Expr2Integer(width_query); //#nCols;
                     imgheight = pkg.Expr2Integer(height_query); //#nRows;
                     int imgkind = pkg.Expr2Integer(kind_query);
+                    resImg.Dispose();
                     resImg = this.ImageExpr2Bitmap(imgwidth, imgheight, imgkind, pixel_pointer);
 
 
@@ -819,8 +820,10 @@ namespace SyvaVik.VSPackageTupleVis
                     RegionExpr2Bitmap(region_ptr, out resReg, resImg, left, top, imgwidth, imgheight, chan_num,
                         rgnNum, hruns, maxRow, maxCol);
 
-                    BitmapSource bitSrc = Imaging.CreateBitmapSourceFromHBitmap(resReg.GetHbitmap(), IntPtr.Zero,
+                    IntPtr hRegBitmap = resReg.GetHbitmap();
+                    BitmapSource bitSrc = Imaging.CreateBitmapSourceFromHBitmap(hRegBitmap, IntPtr.Zero,
                         System.Windows.Int32Rect.Empty, BitmapSizeOptions.FromWidthAndHeight(resReg.Width, resReg.Height));
+                    DeleteObject(hRegBitmap);
 
                     Image iTmp1 = this.pkg.ImageSource2Image(bitSrc, left, top);
 
@@ -832,6 +835,7 @@ namespace SyvaVik.VSPackageTupleVis
                     if (chan_num > 0)
                         this.twContent.SetCanvasAndViewboxSize(imgwidth, imgheight);
                     this.twContent.AddImageItem(sHObjectName, res, iTmp1);
+                    resReg.Dispose();
                 }
 
                 resImg.Dispose();
@@ -920,9 +924,9 @@ namespace SyvaVik.VSPackageTupleVis
             imaxrow = 0;
             imaxcol = 0;
             isFullDomain = true;
-            // When the run count is below the image height minus one, some rows have no run and
-            // the domain cannot span the whole image; a zero height also counts as not full.
-            if(numRuns < iheight -1 || iheight ==0)
+            // When the run count is below the image height, some rows have no run and the domain
+            // cannot span the whole image; a zero height also counts as not full.
+            if(numRuns < iheight || iheight ==0)
                 isFullDomain = false;
 
             hruns = new ToolWindowService.Hrun[numRuns];
@@ -1025,7 +1029,8 @@ namespace SyvaVik.VSPackageTupleVis
 
             if (nChannels > 0)
             {
-                System.Drawing.Imaging.BitmapData bitmapData2 = myImage.LockBits(rect, System.Drawing.Imaging.ImageLockMode.ReadWrite, pxF);
+                System.Drawing.Imaging.BitmapData bitmapData2 = myImage.LockBits(new Rectangle(0, 0, myImage.Width, myImage.Height),
+                    System.Drawing.Imaging.ImageLockMode.ReadWrite, pxF);
 
                 IntPtr scan02 = bitmapData2.Scan0;
 
@@ -1036,8 +1041,8 @@ namespace SyvaVik.VSPackageTupleVis
                     // The row offset is taken relative to the topmost run, so the region bitmap
                     // starts at the region's first row rather than at image row zero.
                     int idx = (hruns[i].l - (int)top) * myRegionStride;
-                    // The source row is addressed by the absolute run row because the image bitmap
-                    // spans the whole image, unlike the region bitmap.
+                    // The source row is addressed by the absolute run row because the whole image
+                    // bitmap is locked, unlike the region bitmap.
                     byte* ptr3 = ptr2 + (hruns[i].l) * bitmapData2.Stride;
                     for (int j = hruns[i].cb; j <= hruns[i].ce; j++)
                     {
@@ -1188,8 +1193,8 @@ namespace SyvaVik.VSPackageTupleVis
             this.twContent.mImageData.mUIntImgData = new uint[channels][];
 
             // The minimum and maximum are shared across all channels, so channels keep their
-            // relative brightness after scaling.
-            uint min2 = uint.MaxValue, max2 = 0;
+            // relative brightness after scaling; they are taken over the signed values.
+            int min2 = int.MaxValue, max2 = int.MinValue;
             for (int i = 0; i < channels; i++)
             {
                 imgdata[i] = this.pkg.ReadMemoryBytesAtExpression(pixel_pointer[i], (uint)(uintSize));
@@ -1200,12 +1205,12 @@ namespace SyvaVik.VSPackageTupleVis
                 {
                     // Each 4-byte value is read through the package's swap-endian helper before it
                     // is stored and scaled.
-                    uint oneUInt = (uint)this.pkg.ToInt32SwapEndian(imgdata[i], j);
-                    this.twContent.mImageData.mUIntImgData[i][k] = oneUInt;
-                    if (oneUInt < min2)
-                        min2 = oneUInt;
-                    if (oneUInt > max2)
-                        max2 = oneUInt;
+                    int oneInt = this.pkg.ToInt32SwapEndian(imgdata[i], j);
+                    this.twContent.mImageData.mUIntImgData[i][k] = (uint)oneInt;
+                    if (oneInt < min2)
+                        min2 = oneInt;
+                    if (oneInt > max2)
+                        max2 = oneInt;
                 }
             }
 
@@ -1214,12 +1219,12 @@ namespace SyvaVik.VSPackageTupleVis
             // Values are stretched linearly from the minimum and maximum to 0..255; a range of
             // 100..355 gives a factor of 1, and a constant image gives a factor of 0, so every
             // pixel becomes 0.
-            float factor = (max2 > min2) ? 255f / (float)(max2 - min2) : 0f;
+            float factor = (max2 > min2) ? 255f / (float)((long)max2 - min2) : 0f;
             for (int i = 0; i < channels; i++)
             {
                 for (int u = 0; u < size; u++)
                 {
-                    bytedata[i][u] = (byte)((this.twContent.mImageData.mUIntImgData[i][u] - min2) * factor);
+                    bytedata[i][u] = (byte)(((long)(int)this.twContent.mImageData.mUIntImgData[i][u] - min2) * factor);
                 }
             }
             // Missing channels are filled from the first channel so that the bitmap always gets
@@ -1390,7 +1395,7 @@ namespace SyvaVik.VSPackageTupleVis
 
             uintSize = size * insize;
 
-            ulong min4 = ulong.MaxValue, max4 = 0;
+            long min4 = long.MaxValue, max4 = long.MinValue;
             for (int i = 0; i < channels; i++)
             {
                 imgdata[i] = this.pkg.ReadMemoryBytesAtExpression(pixel_pointer[i], (uint)(uintSize));
@@ -1402,8 +1407,8 @@ namespace SyvaVik.VSPackageTupleVis
                 {
                     // Eight-byte pixels are kept unscaled in the 64-bit store for later use; only
                     // the display copy is reduced to bytes.
-                    ulong temp = (ulong)this.pkg.ToInt64SwapEndian(imgdata[i], i3);
-                    this.twContent.mImageData.mUInt64ImgData[i][k] = temp;
+                    long temp = this.pkg.ToInt64SwapEndian(imgdata[i], i3);
+                    this.twContent.mImageData.mUInt64ImgData[i][k] = (ulong)temp;
                     if (temp < min4)
                         min4 = temp;
                     if (temp > max4)
@@ -1412,12 +1417,12 @@ namespace SyvaVik.VSPackageTupleVis
             }
             if (max4 < min4)
                 max4 = min4;
-            float factor = (max4 > min4) ? 255f / (float)(max4 - min4) : 0f;
+            float factor = (max4 > min4) ? 255f / (float)(ulong)(max4 - min4) : 0f;
             for (int i = 0; i < channels; i++)
             {
                 for (int k = 0; k < size; k++)
                 {
-                    bytedata[i][k] = (byte)((this.twContent.mImageData.mUInt64ImgData[i][k] - min4) * factor);
+                    bytedata[i][k] = (byte)((ulong)((long)this.twContent.mImageData.mUInt64ImgData[i][k] - min4) * factor);
                 }
             }
             if (channels < 3)

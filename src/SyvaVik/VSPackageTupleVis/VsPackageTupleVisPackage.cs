@@ -82,6 +82,7 @@ namespace SyvaVik.VSPackageTupleVis
     // My objects
     private HTupleVisualizerService myHTupleVis;
     private ToolWindowService myToolWindow;
+    private uint debuggerEventsCookie;
 
     #region HALCON C Kernel Interface
     [DllImport("hversion.dll", EntryPoint = "HGetBuildVersion")]
@@ -128,9 +129,8 @@ namespace SyvaVik.VSPackageTupleVis
       // Adjust and register for debugger events
       IVsDebugger dbg = GetGlobalService(typeof(SVsShellDebugger)) as IVsDebugger;
       dbg.AdviseDebugEventCallback(this);
-      uint cookie = 0;
-      // The cookie is discarded, so these debugger events are never unadvised.
-      dbg.AdviseDebuggerEvents(this, out cookie);
+      // The cookie is kept so that Dispose can unadvise these debugger events.
+      dbg.AdviseDebuggerEvents(this, out debuggerEventsCookie);
 
       // Add our command handlers for menu (commands must exist in the .vsct file)
 
@@ -157,6 +157,17 @@ namespace SyvaVik.VSPackageTupleVis
       myToolWindow.HideTupleWindow();
       myToolWindow.twContent.ShowInfoText();
     } // Initialize()
+
+    protected override void Dispose(bool disposing)
+    {
+      IVsDebugger dbg = GetGlobalService(typeof(SVsShellDebugger)) as IVsDebugger;
+      if (disposing && dbg != null)
+      {
+        dbg.UnadviseDebuggerEvents(debuggerEventsCookie);
+        dbg.UnadviseDebugEventCallback(this);
+      }
+      base.Dispose(disposing);
+    }
     #endregion
 
     private void InitRun()
@@ -1221,8 +1232,11 @@ namespace SyvaVik.VSPackageTupleVis
         out expr1, out errorStr, out errorCode);
 
       IDebugProperty2 debugProperty = null;
-      if (expr1.EvaluateSync(enum_EVALFLAGS.EVAL_NOSIDEEFFECTS, 1000, null, out debugProperty) != (int)tools.Hresult.S_OK)
+      if (expr1 == null || expr1.EvaluateSync(enum_EVALFLAGS.EVAL_NOSIDEEFFECTS, 1000, null, out debugProperty) != (int)tools.Hresult.S_OK)
+      {
         this.Message2Debuggee("Failed to evaluate expression.");
+        return null;
+      }
       DEBUG_PROPERTY_INFO[] propInfo = new DEBUG_PROPERTY_INFO[1];
       if (debugProperty.GetPropertyInfo(enum_DEBUGPROP_INFO_FLAGS.DEBUGPROP_INFO_ALL, 0, 1000, null, 0, propInfo) != (int)tools.Hresult.S_OK)
         this.Message2Debuggee("Failed to evaluate expression.");
@@ -1326,12 +1340,12 @@ namespace SyvaVik.VSPackageTupleVis
       uint nbytesRead, unReadable = 0;
 
       debugProperty = Expr2IDebugproperty2(sdebugPropertyExpr);
-      if (debugProperty.GetMemoryContext(out context) != (int)tools.Hresult.S_OK)
+      if (debugProperty == null || debugProperty.GetMemoryContext(out context) != (int)tools.Hresult.S_OK)
       {
         // When the expression itself has no memory context, it is retried as an integer address
         // cast to ulong.
         debugProperty = Expr2IDebugproperty2("(ulong)" + sdebugPropertyExpr);
-        if (debugProperty.GetMemoryContext(out context) != (int)tools.Hresult.S_OK)
+        if (debugProperty == null || debugProperty.GetMemoryContext(out context) != (int)tools.Hresult.S_OK)
         {
           return null;
         }
