@@ -89,7 +89,7 @@ namespace SyvaVik.VSPackageTupleVis
 
             string expr_elem_cpar = "((Hctuple*)(" + keyHctuple + "))->elem.cpar";
             string sHType = "((Hctuple*)(" + keyHctuple + "))->type";
-            int tuple_type = (int)this.package.Expr2Integer(sHType);
+            int tuple_type = this.package.Expr2Integer(sHType);
 
 
             if (tuple_type == 8) {

@@ -85,7 +85,7 @@ namespace SyvaVik.VSPackageTupleVis
           blue = red;
         }
       }
-      catch (System.Exception ex)
+      catch (System.Exception)
       {
         return false;
       }
@@ -124,7 +124,7 @@ namespace SyvaVik.VSPackageTupleVis
           blue = red;
         }
       }
-      catch (System.Exception ex)
+      catch (System.Exception)
       {
         return false;
       }
@@ -163,7 +163,7 @@ namespace SyvaVik.VSPackageTupleVis
           blue = red;
         }
       }
-      catch (System.Exception ex)
+      catch (System.Exception)
       {
         return false;
       }
@@ -202,7 +202,7 @@ namespace SyvaVik.VSPackageTupleVis
           blue = red;
         }
       }
-      catch (System.Exception ex)
+      catch (System.Exception)
       {
         return false;
       }

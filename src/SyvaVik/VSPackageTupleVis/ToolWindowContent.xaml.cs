@@ -65,7 +65,7 @@ namespace SyvaVik.VSPackageTupleVis {
         /// <param name="e">mouse wheel action</param>
         void MouseWheelAction(Object sender, MouseWheelEventArgs e) {
             // Any non-positive delta, including zero, counts as zoom-out.
-            double zoomVal = (double)e.Delta;
+            double zoomVal = e.Delta;
             if (zoomVal > 0.0) {
                 ZoomIn();
             }
@@ -215,9 +215,6 @@ namespace SyvaVik.VSPackageTupleVis {
                     index = 1;
                 }
 
-                double zoomFactor = twCanvas.Width / twViewbox.Width / 2.0;
-                zoomFactor = Math.Round(zoomFactor, 1);
-
                 for (int i = index; i < len; i++) {
                     Type type = twGridOutputWindow.Children[i].GetType();
                     if (type.Name.Equals("Polyline")) {
@@ -226,8 +223,7 @@ namespace SyvaVik.VSPackageTupleVis {
                 }
 
                 return 0;
-            } catch (Exception ex) {
-                string msg = ex.Message;
+            } catch (Exception) {
                 return -1;
             }
         }
@@ -251,10 +247,8 @@ namespace SyvaVik.VSPackageTupleVis {
                     // Measured in viewbox coordinates against the press point, so the offset is
                     // relative to the content being dragged.
                     double new_x = newMousePos.X - mousePosGrid_tmp.X;
-                    Point newMousePos2 = e.GetPosition(twViewbox);
-                    double new_y = newMousePos2.Y - mousePosGrid_tmp.Y;
+                    double new_y = newMousePos.Y - mousePosGrid_tmp.Y;
 
-                    double mouseYPosInViewbox = e.GetPosition(twViewbox).Y;
                     twViewbox.Margin = new Thickness(twViewbox.Margin.Left + new_x, twViewbox.Margin.Top + new_y, 0.0, 0.0);
                     // Only the canvas reference is updated; the viewbox reference stays at the
                     // press point because the viewbox moves along with the mouse.
@@ -609,7 +603,7 @@ namespace SyvaVik.VSPackageTupleVis {
                 twProgressBar.Visibility = Visibility.Collapsed;
             } else {
                 twProgressBar.Visibility = Visibility.Visible;
-                twProgressBar.Value = (double)progress;
+                twProgressBar.Value = progress;
                 msg = msg + " " + progress.ToString();
             }
             this.twStatusText.Text = msg;
@@ -678,8 +672,6 @@ namespace SyvaVik.VSPackageTupleVis {
         /// </summary>
         /// <param name="layout_direction"></param>
         private void SwitchLayout(enLayoutDirection layout_direction) {
-            int children_count = gridData.Children.Count;
-
             // Spans are reset first so swapping rows and columns cannot leave an element spanning
             // past the grid.
             foreach (UIElement elem in gridData.Children) {
@@ -738,12 +730,8 @@ namespace SyvaVik.VSPackageTupleVis {
                 Grid.SetColumn(elem, exch_pos);
             }
 
-            double widthOfgridIconicDataInfo = gridIconicDataInfo.Width;
-            double heightOfgridIconicDataInfo = gridIconicDataInfo.Height;
-
-            // Read but always overwritten below.
-            int numOfColumns = Grid.GetColumnSpan(gridIconicDataObj);
-            int numOfRows = Grid.GetRowSpan(gridIconicDataObj);
+            int numOfColumns;
+            int numOfRows;
             if (layout_direction == enLayoutDirection.eLDVert) {
                 numOfRows = 1;
                 numOfColumns = 2;

@@ -59,7 +59,7 @@ namespace SyvaVik.VSPackageTupleVis
             this.BitmapResourceID = 302;
             this.BitmapIndex = 0;
             this.ToolBar = new CommandID(GuidList.guidVSPackageTupleVisCmdSet,
-                                              (int)PkgCmdIDList.ToolbarID);
+                                              PkgCmdIDList.ToolbarID);
             this.ToolBarLocation = (int)VSTWT_LOCATION.VSTWT_TOP;
 
             // Hook up the toolbar commands.
@@ -68,42 +68,42 @@ namespace SyvaVik.VSPackageTupleVis
             {
                 CommandID menuCommandIDreset =
                       new CommandID(GuidList.guidVSPackageTupleVisCmdSet,
-                      (int)PkgCmdIDList.cmdidClearWindow);
+                      PkgCmdIDList.cmdidClearWindow);
                 MenuCommand menuItemreset = new MenuCommand(
                     new EventHandler(this.ButtonReset), menuCommandIDreset);
                 mcs.AddCommand(menuItemreset);
 
                 CommandID menuCommandIDZoomIn =
                     new CommandID(GuidList.guidVSPackageTupleVisCmdSet,
-                    (int)PkgCmdIDList.cmdidZoomIn);
+                    PkgCmdIDList.cmdidZoomIn);
                 MenuCommand menuItemZoomIn = new MenuCommand(
                     new EventHandler(this.ButtonZoomIn), menuCommandIDZoomIn);
                 mcs.AddCommand(menuItemZoomIn);
 
                 CommandID menuCommandIDZoomOut =
                     new CommandID(GuidList.guidVSPackageTupleVisCmdSet,
-                    (int)PkgCmdIDList.cmdidZoomOut);
+                    PkgCmdIDList.cmdidZoomOut);
                 MenuCommand menuItemZoomOut = new MenuCommand(
                     new EventHandler(this.ButtonZoomOut), menuCommandIDZoomOut);
                 mcs.AddCommand(menuItemZoomOut);
 
                 CommandID menuCommandIDGetTupleValues =
                     new CommandID(GuidList.guidVSPackageTupleVisCmdSet,
-                    (int)PkgCmdIDList.cmdidHand);
+                    PkgCmdIDList.cmdidHand);
                 MenuCommand menuItemGetTupleValues = new MenuCommand(
                     new EventHandler(this.ButtonHandler), menuCommandIDGetTupleValues);
                 mcs.AddCommand(menuItemGetTupleValues);
 
                 CommandID menuCommandIDZoomFit =
                     new CommandID(GuidList.guidVSPackageTupleVisCmdSet,
-                    (int)PkgCmdIDList.cmdidFit);
+                    PkgCmdIDList.cmdidFit);
                 MenuCommand menuItemZoomFit = new MenuCommand(
                     new EventHandler(this.ButtonFit), menuCommandIDZoomFit);
                 mcs.AddCommand(menuItemZoomFit);
                     
                 CommandID menuCommandIDStackframeUpdate =
                     new CommandID(GuidList.guidVSPackageTupleVisCmdSet,
-                    (int)PkgCmdIDList.cmdidStackframe);
+                    PkgCmdIDList.cmdidStackframe);
                 MenuCommand menuItemStackframeUpdate = new MenuCommand(
                     new EventHandler(this.ButtonStackframe), menuCommandIDStackframeUpdate);
                 mcs.AddCommand(menuItemStackframeUpdate);
@@ -283,12 +283,12 @@ namespace SyvaVik.VSPackageTupleVis
                     query = "*((int*)(" + HKey + "))";
                 }
 
-                int type = (int)pkg.Expr2Integer(query);
+                int type = pkg.Expr2Integer(query);
                 // A result of -1 means the type could not be evaluated; a zero key gives a
                 // separate message about initialization.
                 if (type == -1)
                 {
-                    if (HKey == (ulong)0)
+                    if (HKey == 0)
                         this.pkg.Message2Debuggee("Variable doesn't seem to be correctly initialized!");
                     else
                         this.pkg.Message2Debuggee("Not able to get type of desired variable!");
@@ -296,8 +296,7 @@ namespace SyvaVik.VSPackageTupleVis
                     return type;
                 }
 
-                int magicNumber = type;
-                switch (magicNumber)
+                switch (type)
                 {
                     // These two magic values are accepted without drawing anything and return
                     // S_OK.
@@ -375,7 +374,7 @@ namespace SyvaVik.VSPackageTupleVis
                 Elem_key = pkg.Expr2ulPointer(res);
 
             }
-            int elem_num = (int)pkg.Expr2Integer(elem_num_query);
+            int elem_num = pkg.Expr2Integer(elem_num_query);
 
             // The element table expression is remembered so that a later forced evaluation can
             // find the same tuple again.
@@ -427,7 +426,7 @@ namespace SyvaVik.VSPackageTupleVis
                     {
                         entry_type_query = "*(uint*)" + entry_Elem_key;	// Read value's type
                     }
-                    int entry_type = (int)pkg.Expr2Integer(entry_type_query);
+                    int entry_type = pkg.Expr2Integer(entry_type_query);
 
                     if (entry_type == 0x499602D5) //hobject region or image  //-var val
                     {
@@ -587,8 +586,8 @@ namespace SyvaVik.VSPackageTupleVis
                 int k = 0;
                 for (int i = 0; i < imgDataSize; i += 4)
                 {
-                    ret[k].X = (double)BitConverter.ToSingle(colsarr, i);
-                    ret[k].Y = (double)BitConverter.ToSingle(rowsarr, i);
+                    ret[k].X = BitConverter.ToSingle(colsarr, i);
+                    ret[k].Y = BitConverter.ToSingle(rowsarr, i);
                     k++;
                 }
 
@@ -649,8 +648,8 @@ namespace SyvaVik.VSPackageTupleVis
                 {
                     // The row value comes first in each block and becomes Y, followed by the
                     // column, which becomes X.
-                    ret[k].Y = (double)BitConverter.ToDouble(acarr, i);
-                    ret[k].X = (double)BitConverter.ToDouble(acarr, i + 8);
+                    ret[k].Y = BitConverter.ToDouble(acarr, i);
+                    ret[k].X = BitConverter.ToDouble(acarr, i + 8);
                     k++;
                 }
             }
@@ -659,8 +658,8 @@ namespace SyvaVik.VSPackageTupleVis
                 int k = 0;
                 for (int i = 0; i < tupleSize; i += blocksize)
                 {
-                    ret[k].Y = (double)BitConverter.ToSingle(acarr, i);
-                    ret[k].X = (double)BitConverter.ToSingle(acarr, i + 4);
+                    ret[k].Y = BitConverter.ToSingle(acarr, i);
+                    ret[k].X = BitConverter.ToSingle(acarr, i + 4);
                     k++;
                 }
             }
@@ -1048,7 +1047,7 @@ namespace SyvaVik.VSPackageTupleVis
                     {
                         // Each source pixel is four bytes wide, which matches the 32bpp format
                         // used to lock the image bits.
-                        byte* ptr4 = (byte*)(ptr3 + (4 * j));
+                        byte* ptr4 = ptr3 + (4 * j);
                         // The column is shifted by the leftmost run column so that the leftmost
                         // region pixel lands in column zero of the region bitmap.
                         int index = idx + (j - (int)left);
@@ -1086,8 +1085,7 @@ namespace SyvaVik.VSPackageTupleVis
 
         public string Magic2String(int magicNumber)
         {
-            int magicstring = magicNumber;
-            switch (magicstring)
+            switch (magicNumber)
             {
                 case 0x499602D3: return "DB_REGION";
                 case 0x499602D4: return "DB_IMAGE";
@@ -1133,7 +1131,6 @@ namespace SyvaVik.VSPackageTupleVis
 
             byte[][] imgdata = new byte[3][];
             this.twContent.mImageData.SetImageAttrib(enImageKind.eIKByte, channels, imageheight, imagewidth, true);
-            this.twContent.mImageData.mByteImgData = new byte[channels][];
             for (int i = 0; i < channels && i < 3; i++)
             {
                 imgdata[i] = this.pkg.ReadMemoryBytesAtExpression(pixel_pointer[i], (uint)(imagewidth * imageheight));
@@ -1272,16 +1269,14 @@ namespace SyvaVik.VSPackageTupleVis
             {
                 imgdata[i] = this.pkg.ReadMemoryBytesAtExpression(pixel_pointer[i], (uint)(uintSize));
 
-                bytedata[i] = new byte[size];
-                // Single-byte pixels are shown unscaled, so the freshly allocated buffer is
-                // replaced by the raw read.
+                // Single-byte pixels are shown unscaled, so the raw read is displayed as it is.
                 bytedata[i] = imgdata[i];
 
                 this.twContent.mImageData.mUIntImgData[i] = new uint[size]; //(4 Byte signed
                 // The raw bytes are also widened into the uint store, one value per pixel.
                 for (int i3 = 0; i3 < uintSize; i3++)
                 {
-                    this.twContent.mImageData.mUIntImgData[i][i3] = (uint)imgdata[i][i3];
+                    this.twContent.mImageData.mUIntImgData[i][i3] = imgdata[i][i3];
                 }
             }
 
@@ -1461,8 +1456,6 @@ namespace SyvaVik.VSPackageTupleVis
             // 5000 values per channel.
             uintSize = imagewidth * imageheight * floatsize;
             int j1 = uintSize / floatsize;
-            imgdata = new byte[3][];
-            bytedata = new byte[3][];
 
             // The maximum starts at float.MinValue so that any pixel, including negative ones,
             // raises it.
@@ -1570,7 +1563,7 @@ namespace SyvaVik.VSPackageTupleVis
         /// </summary>
         byte Float2Byte(float In)
         {
-            double ret = (double)((In / 3.4E+38) * 127d);
+            double ret = (In / 3.4E+38) * 127d;
             byte ret2 = (byte)Math.Round(ret + 127d);
             return ret2;
         }

@@ -185,9 +185,7 @@ namespace SyvaVik.VSPackageTupleVis
 
     public int OnModeChange(DBGMODE dbgmodeNew)
     {
-      DBGMODE guiTarget = dbgmodeNew;
-
-      switch (guiTarget)
+      switch (dbgmodeNew)
       {
         case DBGMODE.DBGMODE_Run:
           // Entering run mode clears all cached frame and pointer state so the next break compares
@@ -216,7 +214,6 @@ namespace SyvaVik.VSPackageTupleVis
 
     public int Event(IDebugEngine2 pEngine, IDebugProcess2 pProcess, IDebugProgram2 pProgram, IDebugThread2 pThread, IDebugEvent2 pEvent, ref Guid riidEvent, uint dwAttrib)
     {
-      IVsDebugger d = GetGlobalService(typeof(SVsShellDebugger)) as IVsDebugger;
       EnvDTE.StackFrame sf = DTE.Debugger.CurrentStackFrame;
       if (sf != null && sf.Language.Equals("C++"))
       {
@@ -937,11 +934,9 @@ namespace SyvaVik.VSPackageTupleVis
       // Generate output via pane 'General'
       Guid guid = VSConstants.OutputWindowPaneGuid.GeneralPane_guid;
       IVsOutputWindowPane pane;
-      Guid guidGen = guid;
       // Creating the General pane first ensures GetPane can return it even if it did not exist.
-      outWindow.CreatePane(ref guidGen, "General", 1, 0);
-      Guid guidGen2 = guid;
-      outWindow.GetPane(ref guidGen2, out pane);
+      outWindow.CreatePane(ref guid, "General", 1, 0);
+      outWindow.GetPane(ref guid, out pane);
       pane.Activate();
       pane.OutputString(message);
     }
@@ -1061,7 +1056,7 @@ namespace SyvaVik.VSPackageTupleVis
         IDebugModule2[] debugModules = new IDebugModule2[uintCntDLLs];
         uint nDebugMod = 0;
         // Only nDebugMod entries are filled, yet the loop below walks uintCntDLLs entries.
-        loadedDLLs.Next((uint)uintCntDLLs, debugModules, ref nDebugMod);
+        loadedDLLs.Next(uintCntDLLs, debugModules, ref nDebugMod);
 
         MODULE_INFO[] moduleInfos = new MODULE_INFO[1];
         for (int i = 0; i < uintCntDLLs; i++)
