@@ -97,7 +97,7 @@ namespace SyvaVik.VSPackageTupleVis
                 // and the element's own type code at offset 8, read below as 16*i+8.
                 elemsize = 16;
             }
-            else if (tuple_type == 2) {
+            else if (tuple_type == (int)HTupleType.DOUBLE) {
                 elemsize = 8;
             } else {
                 this.package.SetEnvironmentParameters(out memsize, out DebLang, out boolhalconXL);

@@ -144,12 +144,12 @@ namespace SyvaVik.VSPackageTupleVis
       if (null != mcs)
       {
         // Create the command for the menu item.
-        CommandID menuCommandID = new CommandID(GuidList.guidVSPackageTupleVisCmdSet, 256);
+        CommandID menuCommandID = new CommandID(GuidList.guidVSPackageTupleVisCmdSet, (int)PkgCmdIDList.cmdidStartVisualizerTool);
         MenuCommand menuItem = new MenuCommand(MenuItemCallback, menuCommandID);
         mcs.AddCommand(menuItem);
 
         // Create the command for the ToolWidow menu item.
-        CommandID wndCommandID = new CommandID(GuidList.guidVSPackageTupleVisCmdSet, 257);
+        CommandID wndCommandID = new CommandID(GuidList.guidVSPackageTupleVisCmdSet, (int)PkgCmdIDList.cmdidVisualizerTool);
         MenuCommand wndItem = new MenuCommand(ShowToolWindow, wndCommandID);
         mcs.AddCommand(wndItem);
       }
