@@ -274,8 +274,8 @@ namespace SyvaVik.VSPackageTupleVis {
                 if ((twGridOutputWindow.Children.Count > 0) && (row >= 0) && (col >= 0)) {
                     switch (imgKind) {
                         case 1: // byte
-                        case 8: // int1
-                        case 16: //int2
+                        case 8: // direction
+                        case 16: // cyclic
                             {
                                 Byte val_R, val_G, val_B;
                                 mImageData.GetImageByteValue(row, col, out val_R, out val_G, out val_B);
@@ -288,10 +288,10 @@ namespace SyvaVik.VSPackageTupleVis {
                                 }
                             }
                             break;
-                        case 2: // uint2
-                        case 32: //int4
-                        case 512: // uint4
-                        case 1024: //int8, real
+                        case 2: // int4
+                        case 32: // int1
+                        case 512: // int2
+                        case 1024: // uint2
                             {
                                 UInt32 val_R, val_G, val_B;
                                 mImageData.GetImageUIntValue(row, col, out val_R, out val_G, out val_B);
@@ -302,7 +302,7 @@ namespace SyvaVik.VSPackageTupleVis {
                                 }
                             }
                             break;
-                        case 4096:  // uint8
+                        case 4096:  // int8
                             {
                                 UInt64 val_R, val_G, val_B;
                                 mImageData.GetImageUInt64Value(row, col, out val_R, out val_G, out val_B);

@@ -87,12 +87,12 @@ namespace SyvaVik.VSPackageTupleVis
                     new EventHandler(this.ButtonZoomOut), menuCommandIDZoomOut);
                 mcs.AddCommand(menuItemZoomOut);
 
-                CommandID menuCommandIDGetTupleValues =
+                CommandID menuCommandIDHand =
                     new CommandID(GuidList.guidVSPackageTupleVisCmdSet,
                     PkgCmdIDList.cmdidHand);
-                MenuCommand menuItemGetTupleValues = new MenuCommand(
-                    new EventHandler(this.ButtonHandler), menuCommandIDGetTupleValues);
-                mcs.AddCommand(menuItemGetTupleValues);
+                MenuCommand menuItemHand = new MenuCommand(
+                    new EventHandler(this.ButtonHand), menuCommandIDHand);
+                mcs.AddCommand(menuItemHand);
 
                 CommandID menuCommandIDZoomFit =
                     new CommandID(GuidList.guidVSPackageTupleVisCmdSet,
@@ -150,7 +150,7 @@ namespace SyvaVik.VSPackageTupleVis
         }
 
 
-        void ButtonHandler(object sender, EventArgs arguments)
+        void ButtonHand(object sender, EventArgs arguments)
         {
 
         }
@@ -1020,9 +1020,9 @@ namespace SyvaVik.VSPackageTupleVis
             // The pixel buffer holds one int per 32-bit pixel, so the stride in bytes is divided
             // by four and multiplied by the row count to give the element count; a 10x3 bitmap
             // with a 40-byte stride gives 30 ints.
-            int stride1 = bitmapData1.Stride / 4 * myRegionImage.Height;
+            int pixelCount = bitmapData1.Stride / 4 * myRegionImage.Height;
 
-            int[] pixel = new int[stride1];
+            int[] pixel = new int[pixelCount];
 
             int myRegionStride = bitmapData1.Stride / 4;
 
@@ -1076,7 +1076,7 @@ namespace SyvaVik.VSPackageTupleVis
             }
             // Every pixel not covered by a run stays zero, which is fully transparent in the ARGB
             // format, so only the region shows.
-            System.Runtime.InteropServices.Marshal.Copy(pixel, 0, scan01, stride1);
+            System.Runtime.InteropServices.Marshal.Copy(pixel, 0, scan01, pixelCount);
 
             myRegionImage.UnlockBits(bitmapData1);
         }

@@ -692,27 +692,27 @@ namespace SyvaVik.VSPackageTupleVis
 
     private bool DetermineVariableChange(string variable_name)
     {
-      bool change_pointer = true;
-      bool change_expr = true;
+      bool change_region_ptr = true;
+      bool change_pixel_ptr = true;
 
       // Find out if the variable has changed since the last check, return if not
       if (lastRegionPtrExpr != "" || lastPixelPtrExpr != "")
       {
-        ulong act_ptr = this.Expr2ulPointer(lastRegionPtrExpr);
-        change_pointer = !(lastRegionPtrAdr == act_ptr);
+        ulong act_region_ptr = this.Expr2ulPointer(lastRegionPtrExpr);
+        change_region_ptr = !(lastRegionPtrAdr == act_region_ptr);
 
-        ulong act_ptr_1 = this.Expr2ulPointer(lastPixelPtrExpr);
-        change_expr = !(lastPixelPtrAdr == act_ptr_1);
+        ulong act_pixel_ptr = this.Expr2ulPointer(lastPixelPtrExpr);
+        change_pixel_ptr = !(lastPixelPtrAdr == act_pixel_ptr);
 
         // save state for next comparison
-        if (change_pointer || change_expr)
+        if (change_region_ptr || change_pixel_ptr)
         {
           // Re-evaluates the same expressions so the next call compares against the current
           // addresses.
           this.SavePointerAndExpression(lastRegionPtrExpr, lastPixelPtrExpr);
         }
       }
-      if (change_pointer || change_expr)
+      if (change_region_ptr || change_pixel_ptr)
         return true;
       else
         return false;
@@ -787,7 +787,7 @@ namespace SyvaVik.VSPackageTupleVis
       }
     }
 
-    private bool LocalExpressiont2String2DetectHalconVars(EnvDTE.Expression expr, ref int depth, ref string full_expr)
+    private bool LocalExpression2String2DetectHalconVars(EnvDTE.Expression expr, ref int depth, ref string full_expr)
     {
       RecLocalExpression2DetectHalconVars(expr, ref depth, ref full_expr);
       return true;
@@ -799,7 +799,7 @@ namespace SyvaVik.VSPackageTupleVis
       // Budget of 10 levels for the first-member walk; the resulting string joins the visited
       // types and is searched for "HObjectBase" or "Halcon".
       int depth_max = 10;
-      this.LocalExpressiont2String2DetectHalconVars(variable, ref depth_max, ref magic_expr);
+      this.LocalExpression2String2DetectHalconVars(variable, ref depth_max, ref magic_expr);
       return magic_expr;
     }
     private void DisplayMessage(string msg, bool only_status)
